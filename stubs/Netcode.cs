@@ -20,11 +20,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid,
-        None,
-        Temp,
-        TempJob,
-        Persistent
+        Temp
     }
 }
 
@@ -32,11 +28,7 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
-        UnreliableSequenced,
-        Reliable,
-        ReliableSequenced,
-        ReliableFragmentedSequenced
+        ReliableSequenced
     }
 
     public class NetworkManager : MonoBehaviour
@@ -205,8 +197,6 @@ namespace Unity.Netcode
             }
         }
 
-        internal IEnumerable<ulong> RemotePeers => peers.Keys.ToList();
-
         private void Awake()
         {
             Singleton = this;
@@ -258,7 +248,7 @@ namespace Unity.Netcode
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             byte[] payload = messageStream.ToArray();
-            foreach (ulong clientId in manager.RemotePeers)
+            foreach (ulong clientId in manager.ConnectedClientsIds.Where(id => id != manager.LocalClientId))
                 manager.Send(clientId, messageName, payload);
         }
 

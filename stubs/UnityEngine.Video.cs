@@ -2,7 +2,7 @@
  * Stand-in for Unity's video module (UnityEngine.Video), which can't be had here: a VideoPlayer
  * that decodes and draws nothing. Prepare checks that the file behind the URL exists, counts its
  * audio tracks and raises prepareCompleted, or raises errorReceived when the file is missing; Play
- * and Pause set isPlaying; the audio routing calls are recorded so they can be read back.
+ * and Pause set isPlaying; the audio source set for each track can be read back.
  */
 using System;
 using System.Collections.Generic;
@@ -97,25 +97,18 @@ namespace UnityEngine.Video
 
     public enum VideoSource
     {
-        VideoClip,
         Url
     }
 
     public enum VideoRenderMode
     {
-        CameraFarPlane,
-        CameraNearPlane,
-        RenderTexture,
-        MaterialOverride,
-        APIOnly
+        RenderTexture
     }
 
     public enum VideoAudioOutputMode
     {
-        None,
         AudioSource,
-        Direct,
-        APIOnly
+        Direct
     }
 
     public enum VideoAspectRatio
@@ -124,7 +117,6 @@ namespace UnityEngine.Video
         FitVertically,
         FitHorizontally,
         FitInside,
-        FitOutside,
         Stretch
     }
 }

@@ -390,15 +390,13 @@ namespace UnityEngine
 
     public enum TextureWrapMode
     {
-        Repeat,
         Clamp
     }
 
     public enum FilterMode
     {
         Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public struct Color

@@ -61,8 +61,8 @@ namespace TutorialClipboardPages.Tests
         {
             Send(commands);
             process.StandardInput.Close();
-            process.WaitForExit(30000);
-            process.WaitForExit();
+            if (process.WaitForExit(30000))
+                process.WaitForExit();
             return Output;
         }
 

@@ -7,13 +7,19 @@ namespace TutorialClipboardPages.Tests
     {
         private static readonly string[] SixPages = { "page1.png", "page2.png", "page3.png", "page4.png", "page5.png", "page6.png" };
 
+        private static Example HostOnPageSix(string port)
+        {
+            Example host = new Example(Game.Create(SixPages), "--host", port);
+            host.Send("activate", "activate", "activate", "wait 0.3", "activate", "activate");
+            Assert.True(host.ShowsPage("page 6 (raw 4)"));
+            return host;
+        }
+
         [Fact]
         public void HostAndClientTurnsReachEachOtherAndALateClientCatchesUp()
         {
             string port = Example.FreePort().ToString();
-            using Example host = new Example(Game.Create(SixPages), "--host", port);
-            host.Send("activate", "activate", "activate", "wait 0.3", "activate", "activate");
-            Assert.True(host.ShowsPage("page 6 (raw 4)"));
+            using Example host = HostOnPageSix(port);
 
             using Example client = new Example(Game.Create(SixPages), "--client", port);
             Assert.True(client.ShowsPage("page 6 (raw 4)"));
@@ -47,9 +53,7 @@ namespace TutorialClipboardPages.Tests
         public void AClientClampsTheHostsPageToItsOwnPages()
         {
             string port = Example.FreePort().ToString();
-            using Example host = new Example(Game.Create(SixPages), "--host", port);
-            host.Send("activate", "activate", "activate", "wait 0.3", "activate", "activate");
-            Assert.True(host.ShowsPage("page 6 (raw 4)"));
+            using Example host = HostOnPageSix(port);
 
             using Example client = new Example(Game.Create("page1.png", "page2.png", "page3.png", "page4.png", "page5.png"), "--client", port);
 
