@@ -512,7 +512,7 @@ namespace BrabeZo.TutorialClipboardPages
         /// <summary>
         /// Decides whether vanilla page turning runs; true lets it run. Non-clipboards and setups
         /// with no pages fall through to vanilla. In network mode the turn is always taken over.
-        /// Locally, it takes over only when extended pages are enabled and more than four are
+        /// Locally, it takes over only when extended pages are enabled and a page above four is
         /// loaded.
         /// </summary>
         private static bool HandlePageTurn(object instance, int delta)
@@ -554,7 +554,7 @@ namespace BrabeZo.TutorialClipboardPages
                 }
 
                 // Only intercept page5+ locally outside network-authoritative multiplayer.
-                if (!EnableExtendedPages.Value || Pages.Count <= 4)
+                if (!EnableExtendedPages.Value || maxPage <= 4)
                     return true;
 
                 // Refreshes the state from the raw page before computing, so a vanilla turn within
