@@ -8,12 +8,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Video;
 #pragma warning disable 618

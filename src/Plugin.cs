@@ -20,7 +20,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Video;
 using UnityEngine.SceneManagement;
 
