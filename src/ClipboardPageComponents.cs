@@ -166,10 +166,10 @@ namespace BrabeZo.TutorialClipboardPages
                 if (slot == null || slot.VideoPlayer == null)
                     continue;
 
-                bool currentPage = kvp.Key == page;
+                bool isCurrentPage = kvp.Key == page;
                 // Hidden videos pause unless the config keeps them running; the current page
                 // always runs.
-                bool shouldKeepRunning = Plugin.KeepHiddenMp4VisualsPlaying.Value || currentPage;
+                bool shouldKeepRunning = Plugin.KeepHiddenMp4VisualsPlaying.Value || isCurrentPage;
 
                 try
                 {

@@ -1362,9 +1362,9 @@ namespace BrabeZo.TutorialClipboardPages
         /// <summary>
         /// Server turn: moves the stored page by exactly one and clamps it to the loaded range. It
         /// applies the result to all clipboards on the server, plays the flip sound, and optionally
-        /// broadcasts.
+        /// broadcasts. Callers pass 0 for the id, so every clipboard shares one stored page.
         /// </summary>
-        private static void ApplyServerAuthoritativeTurn(Component clipboardComponent, object clipboardItem, int delta, bool broadcast, ulong forcedClipboardId = 0UL)
+        private static void ApplyServerAuthoritativeTurn(Component clipboardComponent, object clipboardItem, int delta, bool broadcast, ulong clipboardId = 0UL)
         {
             try
             {
@@ -1374,9 +1374,6 @@ namespace BrabeZo.TutorialClipboardPages
                 int maxPage = Mathf.Max(1, GetMaxPageNumber());
                 if (maxPage <= 0)
                     return;
-
-                // Callers pass 0 for the id, so every clipboard shares one stored page.
-                ulong clipboardId = forcedClipboardId;
 
                 // GetState is still called when a stored page exists, because it adds the state
                 // component if the clipboard has none.
