@@ -459,7 +459,7 @@ namespace BrabeZo.TutorialClipboardPages
             }
         }
 
-        // boolean ReturnVal = ItemActivate(bool used, bool buttonDown)
+        // void ItemActivate(bool used, bool buttonDown)
         public static bool ItemActivatePrefix(object __instance, bool used, bool buttonDown)
         {
             // Only the press edge turns a page. Activate always passes +1, so this input only
@@ -625,8 +625,8 @@ namespace BrabeZo.TutorialClipboardPages
                     return;
 
                 ClipboardPageState state = GetState(component);
-                // The true argument here differs from the false passed in HandlePageTurn; both
-                // come from a postfix after vanilla has changed the raw page.
+                // The true argument here differs from the false passed in HandlePageTurn; this
+                // one comes from a postfix after vanilla has changed the raw page.
                 state.SyncFromRaw(instance, true);
 
                 ClipboardPageVideoController controller = component.gameObject.GetComponent<ClipboardPageVideoController>();
